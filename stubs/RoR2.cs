@@ -130,8 +130,7 @@ namespace RoR2
     public class ResourceAvailability
     {
         private Action onAvailable;
-
-        public bool available { get; private set; }
+        private bool available;
 
         /// <summary>Runs at once when already available.</summary>
         public void CallWhenAvailable(Action callback)
@@ -362,9 +361,10 @@ namespace RoR2.ContentManagement
 
     public class ContentPackLoadArgs
     {
-        public float progress { get; private set; }
-
-        public void ReportProgress(float value) => progress = value;
+        public void ReportProgress(float value)
+        {
+            // The stand-in's loading shows no progress bar.
+        }
     }
 
     public class LoadStaticContentAsyncArgs : ContentPackLoadArgs

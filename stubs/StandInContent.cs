@@ -259,7 +259,7 @@ namespace RoR2
         /// A turret model with its skinned mesh first and a head bone holding the muzzle. The walker's
         /// default skin has no renderer infos of its own.
         /// </summary>
-        private static GameObject BuildTurret(string bodyName, string muzzleName, bool withRendererInfos)
+        private static GameObject BuildTurret(string bodyName, string muzzleName, bool isRegularTurret)
         {
             string shortName = bodyName.Replace("Body", "");
             (GameObject model, ModelSkinController skins) = Body(bodyName, "mdl" + shortName);
@@ -268,10 +268,10 @@ namespace RoR2
             var material = new Material(standard) { name = "mat" + shortName };
             mesh.sharedMaterials = new[] { material };
             Transform head = Bone("Head", Bone("Base", Bone(shortName + "Armature", model.transform)), new Vector3(0f, 0.8f, 0f));
-            Transform muzzle = withRendererInfos ? Bone(muzzleName, head, new Vector3(0f, 0.35f, 1.1f)) : Bone(muzzleName, Bone("LaserBarrel", head), new Vector3(0f, 0.2f, 0.8f));
+            Transform muzzle = isRegularTurret ? Bone(muzzleName, head, new Vector3(0f, 0.35f, 1.1f)) : Bone(muzzleName, Bone("LaserBarrel", head), new Vector3(0f, 0.2f, 0.8f));
             mesh.bones = new[] { head.parent, head };
             model.GetComponent<ChildLocator>().transformPairs = new[] { new ChildLocator.NameTransformPair { name = muzzleName, transform = muzzle } };
-            CharacterModel.RendererInfo[] infos = withRendererInfos ? new[] { Info(mesh, material) } : Array.Empty<CharacterModel.RendererInfo>();
+            CharacterModel.RendererInfo[] infos = isRegularTurret ? new[] { Info(mesh, material) } : Array.Empty<CharacterModel.RendererInfo>();
             skins.skins = new[] { DefaultSkin("skin" + shortName + "Default", model, mesh, infos) };
             return model.transform.parent.gameObject;
         }

@@ -180,12 +180,6 @@ namespace UnityEngine
             all.Add(this);
         }
 
-        public GameObject(string name, params Type[] componentTypes) : this(name)
-        {
-            foreach (Type type in componentTypes)
-                AddComponent(type);
-        }
-
         public Transform transform => (Transform)components[0];
 
         public bool activeSelf { get; internal set; } = true;
@@ -263,10 +257,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public Component GetComponent(string type) => gameObject.GetComponent(type);
-
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -286,10 +276,6 @@ namespace UnityEngine
             get => parentTransform;
             set => SetParent(value, true);
         }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
