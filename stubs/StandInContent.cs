@@ -19,6 +19,7 @@ namespace RoR2
     {
         public const string JetMaterialAddress = "RoR2/Base/Engi/matEngiJet.mat";
         public static readonly Color Orange = new Color(1f, 0.5f, 0.1f);
+        public static readonly Color NearWhite = new Color(1f, 0.97f, 0.95f);
         private static readonly Color darkOrange = new Color(0.4f, 0.15f, 0.02f);
         private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
         private static Transform prefabRoot;
@@ -85,12 +86,12 @@ namespace RoR2
             EngiLaserCutter3.beamEffectPrefab = Prefab("LaserCutterBeamSmall");
         }
 
-        /// <summary>Orange, white and a dark grey, so that each of the recolour's rules has a key to act on.</summary>
+        /// <summary>Orange, a near-white and a dark grey, so that each of the recolour's rules has a key to act on.</summary>
         private static Gradient OrangeGradient()
         {
             var gradient = new Gradient();
             gradient.SetKeys(
-                new[] { new GradientColorKey(Orange, 0f), new GradientColorKey(Color.white, 0.6f), new GradientColorKey(new Color(0.1f, 0.1f, 0.1f), 1f) },
+                new[] { new GradientColorKey(Orange, 0f), new GradientColorKey(NearWhite, 0.6f), new GradientColorKey(new Color(0.1f, 0.1f, 0.1f), 1f) },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
             return gradient;
         }

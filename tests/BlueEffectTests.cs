@@ -40,7 +40,7 @@ namespace SnowLeopardEngineer.Tests
             Gradient impact = Game.Blue("ImpactEngiTurret").GetComponentsInChildren<ParticleSystem>(true)[0].main.startColor.gradient;
             GradientColorKey[] keys = impact.colorKeys;
             AssertBlue(StandInContent.Orange, keys[0].color);
-            Assert.Equal(Color.white, keys[1].color);
+            Assert.Equal(StandInContent.NearWhite, keys[1].color);
             Assert.Equal(new Color(0.1f, 0.1f, 0.1f), keys[2].color);
             Assert.Equal(new[] { 1f, 0f }, impact.alphaKeys.Select(k => k.alpha));
             ParticleSystem shieldEnd = Game.Blue("BubbleShieldEndEffect").GetComponentsInChildren<ParticleSystem>(true)[0];
