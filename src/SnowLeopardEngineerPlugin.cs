@@ -522,13 +522,13 @@ namespace SnowLeopardEngineer
                     return;
                 }
 
-                CharacterModel.RendererInfo[] defaultRenderers = snepSkinDef.rendererInfos;
+                CharacterModel.RendererInfo[] rendererInfos = snepSkinDef.rendererInfos;
                 var cache = new Dictionary<Material, Material>();
                 int jets = 0;
 
-                for (int i = 0; i < defaultRenderers.Length; i++)
+                for (int i = 0; i < rendererInfos.Length; i++)
                 {
-                    CharacterModel.RendererInfo rendererInfo = defaultRenderers[i];
+                    CharacterModel.RendererInfo rendererInfo = rendererInfos[i];
                     if (!(rendererInfo.renderer is ParticleSystemRenderer))
                         continue;
 
@@ -548,10 +548,10 @@ namespace SnowLeopardEngineer
                     // If the field doesn't exist, the ?. call does nothing and the direct material
                     // stays the only reference.
                     typeof(CharacterModel.RendererInfo).GetField("defaultMaterialAddress", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(boxed, null);
-                    defaultRenderers[i] = (CharacterModel.RendererInfo)boxed;
+                    rendererInfos[i] = (CharacterModel.RendererInfo)boxed;
                     jets++;
                 }
-                snepSkinDef.rendererInfos = defaultRenderers;
+                snepSkinDef.rendererInfos = rendererInfos;
                 InstanceLogger.LogInfo($"[Jets] {jets} jet materials made blue");
             }
             catch (Exception e)
@@ -1001,12 +1001,12 @@ namespace SnowLeopardEngineer
         {
             var filters = root.GetComponentsInChildren<MeshFilter>(true).Where(f => f.sharedMesh).ToList();
             // With collapsing on, the mesh with the largest bounds is the one kept.
-            MeshFilter collapsingOneInto = collapseToOne && filters.Count > 0
+            MeshFilter largestFilter = collapseToOne && filters.Count > 0
                 ? filters.OrderByDescending(f => f.sharedMesh.bounds.extents.magnitude).First()
                 : null;
             foreach (MeshFilter filter in filters)
             {
-                if (collapseToOne && filter != collapsingOneInto)
+                if (collapseToOne && filter != largestFilter)
                 {
                     Renderer unused = filter.GetComponent<Renderer>();
                     if (unused)
@@ -1228,15 +1228,15 @@ namespace SnowLeopardEngineer
                     Transform parent = attachBone ? attachBone : (regularMuzzle ? regularMuzzle.parent : null);
                     if (!parent)
                         parent = modelTransform;
-                    var onWalker = new GameObject(CrystalMuzzleName).transform;
-                    onWalker.SetParent(parent, false);
-                    onWalker.localPosition = (attachBone ? crystalMuzzleReference.localPosition : Vector3.zero) + walkerMuzzleOffset;
-                    onWalker.localRotation = attachBone ? crystalMuzzleReference.localRotation : Quaternion.identity;
-                    onWalker.localScale = Vector3.one;
+                    var crystalMuzzle = new GameObject(CrystalMuzzleName).transform;
+                    crystalMuzzle.SetParent(parent, false);
+                    crystalMuzzle.localPosition = (attachBone ? crystalMuzzleReference.localPosition : Vector3.zero) + walkerMuzzleOffset;
+                    crystalMuzzle.localRotation = attachBone ? crystalMuzzleReference.localRotation : Quaternion.identity;
+                    crystalMuzzle.localScale = Vector3.one;
                     var pairs = childLocator.transformPairs.ToList();
                     // The new transform is registered with the child locator so that the beam
                     // state can find it by muzzleString.
-                    pairs.Add(new ChildLocator.NameTransformPair { name = CrystalMuzzleName, transform = onWalker });
+                    pairs.Add(new ChildLocator.NameTransformPair { name = CrystalMuzzleName, transform = crystalMuzzle });
                     childLocator.transformPairs = pairs.ToArray();
                 }
                 muzzleStringField.SetValue(self, CrystalMuzzleName);
@@ -1934,28 +1934,28 @@ namespace SnowLeopardEngineer
                 return;
             }
             FieldInfo destroyEffectField = typeof(EntityStates.Engi.EngiBubbleShield.Deployed).GetField("destroyEffectPrefab", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            object caller = destroyEffectField?.GetValue(self);
-            MethodInfo setDirectRef = caller?.GetType().GetMethod("SetDirectRef", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            if (caller == null || setDirectRef == null)
+            object holder = destroyEffectField?.GetValue(self);
+            MethodInfo setDirectRef = holder?.GetType().GetMethod("SetDirectRef", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            if (holder == null || setDirectRef == null)
             {
                 orig(self);
                 return;
             }
-            FieldInfo directField = caller.GetType().GetField("<directReference>k__BackingField", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            FieldInfo addressField = caller.GetType().GetField("addressableReference", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            object originalDirect = directField != null ? directField.GetValue(caller) : null;
-            object originalAddress = addressField != null ? addressField.GetValue(caller) : null;
+            FieldInfo directField = holder.GetType().GetField("<directReference>k__BackingField", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo addressField = holder.GetType().GetField("addressableReference", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            object originalDirect = directField != null ? directField.GetValue(holder) : null;
+            object originalAddress = addressField != null ? addressField.GetValue(holder) : null;
             try
             {
                 // The holder is shared by all shields, so it is restored in finally, even when
                 // orig throws.
-                setDirectRef.Invoke(caller, new object[] { blueEnd, true });
+                setDirectRef.Invoke(holder, new object[] { blueEnd, true });
                 orig(self);
             }
             finally
             {
-                directField?.SetValue(caller, originalDirect);
-                addressField?.SetValue(caller, originalAddress);
+                directField?.SetValue(holder, originalDirect);
+                addressField?.SetValue(holder, originalAddress);
             }
         }
         #endregion
