@@ -175,8 +175,7 @@ namespace SnowLeopardEngineer
                 switch (shader.GetPropertyType(i))
                 {
                     case ShaderPropertyType.Color:
-                        Color color = material.GetColor(property);
-                        material.SetColor(property, ShiftHue(color));
+                        material.SetColor(property, ShiftHue(material.GetColor(property)));
                         break;
                     case ShaderPropertyType.Texture:
                         Texture texture = material.GetTexture(property);
@@ -564,10 +563,8 @@ namespace SnowLeopardEngineer
         /// <summary>Some renderers only keep their material behind an asset reference.</summary>
         static Material LoadDefaultMaterial(CharacterModel.RendererInfo info)
         {
-            // The struct is boxed so that reflection reads the same copy it was handed. Returns
-            // null when the field is missing, empty or holds an invalid key.
-            object boxed = info;
-            var materialAddress = (typeof(CharacterModel.RendererInfo).GetField("defaultMaterialAddress", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))?.GetValue(boxed) as AssetReference;
+            // Returns null when the field is missing, empty or holds an invalid key.
+            var materialAddress = typeof(CharacterModel.RendererInfo).GetField("defaultMaterialAddress", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(info) as AssetReference;
             if (materialAddress == null || !materialAddress.RuntimeKeyIsValid())
                 return null;
             return Addressables.LoadAssetAsync<Material>(materialAddress.RuntimeKey).WaitForCompletion();
@@ -1370,8 +1367,7 @@ namespace SnowLeopardEngineer
                 // SetValue would only change a temporary copy.
                 object boxed = info;
                 typeof(CharacterModel.RendererInfo).GetField("defaultMaterialAddress", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(boxed, null);
-                info = (CharacterModel.RendererInfo)boxed;
-                infos[i] = info;
+                infos[i] = (CharacterModel.RendererInfo)boxed;
                 found = true;
             }
             if (!found)
